@@ -149,6 +149,8 @@ namespace Lossless_Audio_Checker {
         }
 
         public void CancelTasks() {
+            // Paused, so no further task starts once the killed one returns.
+            _paused = true;
             if (IsWorking()) {
                 KillProcess();
                 // Blocks until onTaskDo returns after the kill.

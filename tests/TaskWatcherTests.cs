@@ -180,6 +180,21 @@ namespace Lossless_Audio_Checker.Tests {
         }
 
         [Fact]
+        public void CancelKillsTheRunningFileAndStartsNoQueuedOne() {
+            OnUi(() => {
+                _watcher.AddTask(new AudioFile(_slow, "a"));
+                _watcher.AddTask(new AudioFile(_quick, "b"));
+            });
+            WaitFor(() => _log.Contains("progress a 1"));
+
+            // As when the window closes while working.
+            OnUi(() => _watcher.CancelTasks());
+            WaitFor(() => !_watcher.IsWorking());
+
+            Assert.Equal(new[] { "start a", "done a 137" }, Logged("start", "done"));
+        }
+
+        [Fact]
         public void PauseWhileIdleHoldsNewFilesBackUntilResume() {
             OnUi(() => {
                 _watcher.PauseTasks();
