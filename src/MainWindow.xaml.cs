@@ -84,12 +84,12 @@ namespace Lossless_Audio_Checker {
             for (int i = 0; i < 3; ++i) {
                 standardOutputReader.ReadLine();
             }
-            int percent = 0;
-            // Each character with code 61 is one step of 2%, so 50 steps fill the bar. The first
-            // other character ends the loop and is consumed.
-            while (standardOutputReader.Read() == 61) {
+            int steps = 0;
+            // Each '=' is one step of 2%, so 50 steps fill the bar. The first other character ends
+            // the loop and is consumed.
+            while (standardOutputReader.Read() == '=') {
                 safeProgress.Report(2);
-                ++percent;
+                ++steps;
             }
 
             // Reading to the end before WaitForExit keeps the redirected output from filling up
@@ -104,7 +104,7 @@ namespace Lossless_Audio_Checker {
             } else {
                 // Tops the bar up to 100 from what was already reported. For example, 20 steps
                 // gave 40, so 60 is added.
-                safeProgress.Report(100 - (percent * 2));
+                safeProgress.Report(100 - (steps * 2));
                 audioFile.Result = audioFile.Decoder.Source + " error";
             }
         }
