@@ -151,17 +151,17 @@ namespace Lossless_Audio_Checker {
             }
         }
 
-        private void PopulateListView(String[] directories) {
+        private void PopulateListView(String[] paths) {
             Cursor = System.Windows.Input.Cursors.Wait;
 
-            foreach (String directory in directories) {
+            foreach (String path in paths) {
                 try {
-                    if (File.Exists(directory)) {
-                        PopulateListView(directory);
-                    } else if (System.IO.Directory.Exists(directory)) {
+                    if (File.Exists(path)) {
+                        PopulateListView(path);
+                    } else if (System.IO.Directory.Exists(path)) {
                         // Enumeration is lazy, so an unreadable subfolder stops the rest of that
                         // entry. Files already added stay queued.
-                        foreach (String file in System.IO.Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories)) {
+                        foreach (String file in System.IO.Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories)) {
                             PopulateListView(file);
                         }
                     }
